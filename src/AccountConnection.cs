@@ -26,15 +26,6 @@ public sealed class AccountConnection
     public bool NeedsReconnect { get; set; }
 }
 
-public sealed record DestinationProject(string Id, string Name, string Grant)
-{
-    /// <summary>
-    /// Shown in lists as grant then project, for example "G1 → Docs" for Grant "G1" and Name
-    /// "Docs".
-    /// </summary>
-    public override string ToString() => $"{Grant} → {Name}";
-}
-
 public sealed class State
 {
     public List<AccountConnection> Accounts { get; set; } = [];

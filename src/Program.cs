@@ -70,7 +70,7 @@ public static class Program {
             } finally { owner.ReleaseMutex(); }
         }
         var started = new Vault(null);
-        FolderState state;
+        State state;
         // If loading fails, the process exits with 1 and the stored data is left unchanged.
         try { state = started.Load(); }
         catch {

@@ -22,7 +22,7 @@ public static class UpdateHealth {
     /// extension throw.
     /// </summary>
     internal static string NewPackagePath(string directory, string name) {
-        if (name != Path.GetFileName(name) || string.IsNullOrWhiteSpace(name) || !name.EndsWith(".msi", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("installer_filename");
+        if (name != Path.GetFileName(name) || name.Contains('\\') || string.IsNullOrWhiteSpace(name) || !name.EndsWith(".msi", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("installer_filename");
         string folder = Path.Combine(directory, "package-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(folder);
         return Path.Combine(folder, name);
     }
