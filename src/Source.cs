@@ -47,7 +47,8 @@ public static class Source
             if (system != "" && (full.Equals(system, StringComparison.OrdinalIgnoreCase) || full.StartsWith(system + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
                 throw new IOException("unsafe_root");
         }
-        if (info.LinkTarget != null || info.Attributes.HasFlag(FileAttributes.ReparsePoint)) throw new IOException("linked_root");
+        // OneDrive placeholders are reparse points too; only a symbolic link or junction is a link.
+        if (info.LinkTarget != null) throw new IOException("linked_root");
         return full;
     }
 
@@ -71,7 +72,8 @@ public static class Source
             {
                 var relative = Path.GetRelativePath(root, entry.FullName).Replace('\\', '/');
                 // Links are never followed, and hidden or system entries are never sent.
-                var refused = !Allowed(relative) || (entry.Attributes & (FileAttributes.ReparsePoint | FileAttributes.Hidden | FileAttributes.System)) != 0;
+                var refused = !Allowed(relative) || (entry.Attributes & (FileAttributes.Hidden | FileAttributes.System)) != 0 ||
+                    (entry.Attributes.HasFlag(FileAttributes.ReparsePoint) && entry.LinkTarget != null);
                 if (entry is DirectoryInfo directory)
                 {
                     if (folder.Subfolders && !refused) pending.Push(directory);
