@@ -103,6 +103,8 @@ public sealed class PreservationLedger
         var data = ProtectedData.Protect(
             JsonSerializer.SerializeToUtf8Bytes(change),
             null, DataProtectionScope.CurrentUser);
+        // Replay refuses a length over 16,384 bytes, so such a change is refused before it is written.
+        if (data.Length > 16 * 1024) throw new InvalidDataException("preservation_ledger");
         // The change reaches disk before Apply, so memory never holds a change the journal lacks;
         // if the append throws, nothing is applied.
         using (var stream = new FileStream(

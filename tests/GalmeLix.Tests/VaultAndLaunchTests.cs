@@ -23,6 +23,19 @@ public class VaultAndLaunchTests
     }
 
     [Fact]
+    public void ALedgerChangeTooLongToReplayIsNotWritten()
+    {
+        using var temp = new TempFolder();
+        var vault = new Vault(temp.File("vault"));
+        var kept = new PreservationCopy("binding", "source", "notes.md", "request", 1, "record", new string('a', 64), Guid.NewGuid().ToString("N") + ".bin", 3);
+        new PreservationLedger(vault).Add(kept);
+
+        var deep = string.Join('/', Enumerable.Repeat(new string('논', 120), 32));
+        Assert.Throws<InvalidDataException>(() => new PreservationLedger(vault).Add(kept with { RelativePath = deep, Snapshot = Guid.NewGuid().ToString("N") + ".bin" }));
+        Assert.Equal([kept], new PreservationLedger(vault).Items);
+    }
+
+    [Fact]
     public void LaunchLinkPassesToTheNextStartOnce()
     {
         using var temp = new TempFolder();
