@@ -56,9 +56,11 @@ public sealed class State
             var profile = Profiles.FirstOrDefault(p => p.Device == Get(row, "device"))
                 ?? throw new InvalidDataException("context_mismatch");
             if (Get(row, "project") != profile.ProjectId) throw new InvalidDataException("context_mismatch");
-            // The parsed context is not kept; all rows pass through this check before any
+            // The parsed context is not kept; all rows pass through this check, and the one
+            // AcceptConnection makes against the account already tied to the profile, before any
             // AcceptConnection call changes the profiles.
             WorkspaceContext.Parse(row.GetProperty("context"), profile, next.Id);
+            WorkspaceContext.Parse(row.GetProperty("context"), profile, profile.Context?.AccountId);
         }
         // Each call makes its row's profile active, so the last row ends up loaded.
         foreach (var row in rows) AcceptConnection(row);

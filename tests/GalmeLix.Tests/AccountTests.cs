@@ -43,18 +43,41 @@ public class AccountTests
         Assert.Equal(("binding", true, false, true, "record"), (folder.Binding, folder.LocalPaused, folder.CloudDownload, folder.ManifestRequired, folder.Files.Single().Record));
     }
 
+    static object Context(string device, string account) => new
+    {
+        device, account = new { id = account, name = "Researcher", email = "r@example.org" },
+        project = new { id = "project-id", name = "Project", url = "/workspace/scope/project/project-id/" },
+        grant = new { id = "grant", name = "Grant" }, verified_at = DateTimeOffset.UtcNow.ToString("O"),
+        bindings = Array.Empty<object>(), recent = Array.Empty<object>()
+    };
+
     [Fact]
     public void ContextForAnotherDeviceIsRefused()
     {
         var state = new State();
-        var context = new
-        {
-            device = "another-device", account = new { id = "account", name = "Researcher", email = "r@example.org" },
-            project = new { id = "project-id", name = "Project", url = "/workspace/scope/project/project-id/" },
-            grant = new { id = "grant", name = "Grant" }, verified_at = DateTimeOffset.UtcNow.ToString("O"),
-            bindings = Array.Empty<object>(), recent = Array.Empty<object>()
-        };
-        Assert.Throws<InvalidDataException>(() => state.AcceptConnection(Claim("connect", "device-1", new { context })));
+        Assert.Throws<InvalidDataException>(() => state.AcceptConnection(Claim("connect", "device-1", new { context = Context("another-device", "account") })));
         Assert.Empty(state.Profiles);
+    }
+
+    [Fact]
+    public void AccountClaimOverAProfileTiedToAnotherAccountChangesNothing()
+    {
+        var state = new State();
+        state.AcceptConnection(Claim("connect", "device-1", new { context = Context("device-1", "account-a") }));
+        state.AcceptConnection(Claim("connect", "device-2"));
+        var claim = JsonSerializer.SerializeToElement(new
+        {
+            account = new { id = "account-b", name = "Other", email = "o@example.org" }, session = Guid.NewGuid().ToString(),
+            token = new string('b', 64), expires_at = DateTimeOffset.UtcNow.AddDays(90).ToString("O"),
+            connections = new[]
+            {
+                Claim("signin", "device-2", new { context = Context("device-2", "account-b"), token = "renewed" }),
+                Claim("signin", "device-1", new { context = Context("device-1", "account-b"), token = "renewed" })
+            }
+        });
+
+        Assert.Throws<InvalidDataException>(() => state.AcceptAccount(claim));
+        Assert.Equal(["token-device-1", "token-device-2"], state.Profiles.Select(p => p.Token).Order());
+        Assert.Empty(state.Accounts);
     }
 }
