@@ -204,12 +204,12 @@ public sealed class Engine {
                         } else {
                             try {
                                 await Upload(folder, candidate, seen, ct);
-                            } catch (System.IO.IOException ex) when (ex.Message != "snapshot_capacity_wait" && ex.Message != "queue_capacity_wait") {
+                            } catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException && ex.Message != "snapshot_capacity_wait" && ex.Message != "queue_capacity_wait") {
                                 // Provisioned-size capacity and idempotent queue waits are global retryable conditions,
                                 // so they must abort this tick rather than masquerade as file metadata failures.
                                 index.Complete = false;
-                                // The busy file is counted and passed over so it cannot stall the
-                                // batch. The capacity-wait messages are excluded from this handler
+                                // The busy or unreadable file is counted and passed over so it cannot
+                                // stall the batch. The capacity-wait messages are excluded from this handler
                                 // and propagate out of Tick.
                                 index.Failures++;
                                 folder.LastError = "busy";
@@ -402,7 +402,7 @@ public sealed class Engine {
         ct.ThrowIfCancellationRequested();
         var existingRecord = byPath.GetValueOrDefault(candidate.Relative);
         // When resuming, the bytes come from the snapshot, so the root is not validated through
-        // Source and the link checks are skipped.
+        // Source and the link checks wait until the snapshot fails to open.
         var canResume = existingRecord != null && existingRecord.Snapshot != "" && !existingRecord.SnapshotInvalid && existingRecord.Request != "";
         var root = canResume ? Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder.Root)) : Source.ValidateRoot(folder.Root);
         var canonical = Path.GetFullPath(candidate.FullPath);
@@ -413,11 +413,6 @@ public sealed class Engine {
             !Source.Allowed(candidate.Relative) ||
             Path.GetRelativePath(root, canonical).Replace('\\', '/') != candidate.Relative)
             throw new IOException("source_changed");
-        // Any linked directory between the file and the folder root rejects the file.
-        if (!canResume)
-            for (var parent = new FileInfo(candidate.FullPath).Directory; parent != null && parent.FullName != folder.Root; parent = parent.Parent)
-                if (parent.LinkTarget != null) throw new IOException();
-        if (!canResume && new FileInfo(candidate.FullPath).LinkTarget != null) throw new IOException();
         EncryptedSnapshot.SnapshotStream? resumed = null;
         string expected = "";
         if (existingRecord is { Snapshot: not "" } && existingRecord is { SnapshotInvalid: false } && existingRecord is { Request: not "" }) {
@@ -431,6 +426,13 @@ public sealed class Engine {
                 vault.SaveEntry(state, folder, existingRecord);
             }
         }
+        // The live file is read only from a valid root, and any linked directory between the file
+        // and the folder root rejects the file.
+        if (resumed == null && canResume) Source.ValidateRoot(folder.Root);
+        if (resumed == null)
+            for (var parent = new FileInfo(candidate.FullPath).Directory; parent != null && parent.FullName != folder.Root; parent = parent.Parent)
+                if (parent.LinkTarget != null) throw new IOException();
+        if (resumed == null && new FileInfo(candidate.FullPath).LinkTarget != null) throw new IOException();
         if (resumed == null) {
             string? oldSnapshot = null;
             // FileShare.Read stops other processes from opening the file for writing while it is
