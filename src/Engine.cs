@@ -426,14 +426,13 @@ public sealed class Engine {
                 vault.SaveEntry(state, folder, existingRecord);
             }
         }
-        // The live file is read only from a valid root, and any linked directory between the file
-        // and the folder root rejects the file.
-        if (resumed == null && canResume) Source.ValidateRoot(folder.Root);
-        if (resumed == null)
+        if (resumed == null) {
+            // The live file is read only from a valid root, and any linked directory between the
+            // file and the folder root rejects the file.
+            if (canResume) Source.ValidateRoot(folder.Root);
             for (var parent = new FileInfo(candidate.FullPath).Directory; parent != null && parent.FullName != folder.Root; parent = parent.Parent)
                 if (parent.LinkTarget != null) throw new IOException();
-        if (resumed == null && new FileInfo(candidate.FullPath).LinkTarget != null) throw new IOException();
-        if (resumed == null) {
+            if (new FileInfo(candidate.FullPath).LinkTarget != null) throw new IOException();
             string? oldSnapshot = null;
             // FileShare.Read stops other processes from opening the file for writing while it is
             // hashed and captured.
