@@ -79,7 +79,7 @@ public static class InstallerSource
             // Only a package with the expected upgrade code, the version from StatusReport.Version
             // and the expected name prefix passes.
             if (!Property(current, "UpgradeCode").Equals(
-                    "{B33919A2-A75D-52BD-B807-B9C327977E7C}",
+                    UpdatePackage.UpgradeCode,
                     StringComparison.OrdinalIgnoreCase) ||
                 Property(current, "ProductVersion") != StatusReport.Version ||
                 !Property(current, "ProductName").StartsWith(
