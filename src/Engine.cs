@@ -11,6 +11,7 @@
  */
 using System.IO;
 using System.Security.Cryptography;
+using System.Text.Json;
 
 namespace LordeRix;
 
@@ -89,7 +90,7 @@ public sealed class Engine {
                 var remote = await api.Call("state", null, ct);
                 var match = remote.GetProperty("bindings").EnumerateArray()
                     .FirstOrDefault(b => b.GetProperty("id").GetString() == folder.Binding);
-                if (match.ValueKind != System.Text.Json.JsonValueKind.Undefined &&
+                if (match.ValueKind != JsonValueKind.Undefined &&
                     match.TryGetProperty("removed", out var removed) && removed.GetBoolean()) {
                     folder.Revision = match.GetProperty("revision").GetInt32();
                     folder.RemovePending = false;
@@ -128,7 +129,7 @@ public sealed class Engine {
             // A binding missing from the heartbeat yields a default element with ValueKind
             // Undefined.
             var binding = remote.GetProperty("bindings").EnumerateArray().FirstOrDefault(b => b.GetProperty("id").GetString() == folder.Binding);
-            if (binding.ValueKind != System.Text.Json.JsonValueKind.Undefined && binding.TryGetProperty("removed", out var removed) && removed.GetBoolean()) {
+            if (binding.ValueKind != JsonValueKind.Undefined && binding.TryGetProperty("removed", out var removed) && removed.GetBoolean()) {
                 folder.Removed = true;
                 folder.RemovePending = false;
                 folder.Revision = binding.GetProperty("revision").GetInt32();
@@ -136,7 +137,7 @@ public sealed class Engine {
                 continue;
             }
             // A missing binding counts as remotely paused, the same as an inactive one.
-            folder.RemotePaused = binding.ValueKind == System.Text.Json.JsonValueKind.Undefined || !binding.GetProperty("active").GetBoolean();
+            folder.RemotePaused = binding.ValueKind == JsonValueKind.Undefined || !binding.GetProperty("active").GetBoolean();
             if (folder.RemotePaused) { Status("remote_paused"); continue; }
             FolderProtocol.Apply(folder, binding);
             // Falls back to 0 when the server omits a scan request generation.
@@ -204,7 +205,7 @@ public sealed class Engine {
                         } else {
                             try {
                                 await Upload(folder, candidate, seen, ct);
-                            } catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException && ex.Message != "snapshot_capacity_wait" && ex.Message != "queue_capacity_wait") {
+                            } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException && ex.Message != "snapshot_capacity_wait" && ex.Message != "queue_capacity_wait") {
                                 // Provisioned-size capacity and idempotent queue waits are global retryable conditions,
                                 // so they must abort this tick rather than masquerade as file metadata failures.
                                 index.Complete = false;
@@ -415,13 +416,13 @@ public sealed class Engine {
             throw new IOException("source_changed");
         EncryptedSnapshot.SnapshotStream? resumed = null;
         string expected = "";
-        if (existingRecord is { Snapshot: not "" } && existingRecord is { SnapshotInvalid: false } && existingRecord is { Request: not "" }) {
+        if (existingRecord is { Snapshot: not "", SnapshotInvalid: false, Request: not "" }) {
             try {
                 // The snapshot is opened with binding|id as its context. If it cannot be read or
                 // decrypted, it is marked invalid and the live file is read instead.
                 resumed = EncryptedSnapshot.Open(vault, existingRecord.Snapshot, folder.Binding + "|" + existingRecord.Id, existingRecord.SnapshotSize);
                 expected = existingRecord.PendingHash;
-            } catch (Exception ex) when (ex is IOException or System.Security.Cryptography.CryptographicException) {
+            } catch (Exception ex) when (ex is IOException or CryptographicException) {
                 existingRecord.SnapshotInvalid = true;
                 vault.SaveEntry(state, folder, existingRecord);
             }
@@ -438,11 +439,11 @@ public sealed class Engine {
             // hashed and captured.
             using var stream = new FileStream(candidate.FullPath, FileMode.Open, FileAccess.Read,
                 FileShare.Read, 480_000, FileOptions.SequentialScan | FileOptions.Asynchronous);
-            var overlappedInfo = new FileInfo(candidate.FullPath);
+            var fileInfo = new FileInfo(candidate.FullPath);
             // A size or write time that differs from what the scan recorded means the file changed
             // since it was listed.
             if (stream.Length != candidate.Size ||
-                overlappedInfo.LastWriteTimeUtc.Ticks != candidate.WriteTicks)
+                fileInfo.LastWriteTimeUtc.Ticks != candidate.WriteTicks)
                 throw new IOException();
             var identity = Source.Identity(stream);
             // An identity match takes priority over the path match, so a renamed file keeps its
@@ -460,7 +461,7 @@ public sealed class Engine {
                 Status("platform_removed");
                 return;
             }
-            var overlappedVersion = FolderWatch.Version(folder.Root, candidate.Relative);
+            var watchVersion = FolderWatch.Version(folder.Root, candidate.Relative);
             var priorSeen = existingRecord.SeenGeneration;
             existingRecord.SeenGeneration = folder.ScanGeneration;
             // Skips hashing only when the committed entry matches on path, size, time and
@@ -469,7 +470,7 @@ public sealed class Engine {
             if (existingRecord.Record != "" && existingRecord.Request == "" && existingRecord.Path == candidate.Relative &&
                 existingRecord.Size == candidate.Size && existingRecord.WriteTicks == candidate.WriteTicks &&
                 identity != "" && existingRecord.Identity == identity && existingRecord.HashVerifiedAt >= FolderWatch.Started &&
-                existingRecord.HashVerifiedAt > DateTime.UtcNow.AddHours(-6) && overlappedVersion == 0) {
+                existingRecord.HashVerifiedAt > DateTime.UtcNow.AddHours(-6) && watchVersion == 0) {
                 seen.Add(existingRecord.Id);
                 // Saved only when the seen generation actually changed.
                 if (priorSeen != existingRecord.SeenGeneration) vault.SaveEntry(state, folder, existingRecord);
@@ -481,7 +482,7 @@ public sealed class Engine {
             // acknowledges the watch version; nothing is uploaded.
             if (existingRecord.Record != "" && existingRecord.Request == "" && existingRecord.Path == candidate.Relative && existingRecord.Hash == digest) {
                 existingRecord.HashVerifiedAt = DateTime.UtcNow;
-                FolderWatch.Acknowledge(folder.Root, candidate.Relative, overlappedVersion);
+                FolderWatch.Acknowledge(folder.Root, candidate.Relative, watchVersion);
                 seen.Add(existingRecord.Id);
                 vault.SaveEntry(state, folder, existingRecord);
                 return;
@@ -489,11 +490,11 @@ public sealed class Engine {
             // Rewinds after hashing so the capture reads the whole file.
             stream.Position = 0;
             var capture = await EncryptedSnapshot.Capture(vault, stream, folder.Binding + "|" + existingRecord.Id, ct);
-            overlappedInfo.Refresh();
+            fileInfo.Refresh();
             // The captured bytes must hash to the same digest, and the file must be unchanged
             // after capture; otherwise the new snapshot is deleted.
-            if (capture.Sha256 != digest || overlappedInfo.Length != candidate.Size ||
-                overlappedInfo.LastWriteTimeUtc.Ticks != candidate.WriteTicks) {
+            if (capture.Sha256 != digest || fileInfo.Length != candidate.Size ||
+                fileInfo.LastWriteTimeUtc.Ticks != candidate.WriteTicks) {
                 EncryptedSnapshot.Remove(vault, capture.Name);
                 throw new IOException();
             }
@@ -501,7 +502,7 @@ public sealed class Engine {
             existingRecord.Snapshot = capture.Name;
             existingRecord.SnapshotSize = capture.Length;
             existingRecord.SnapshotWriteTicks = candidate.WriteTicks;
-            existingRecord.SnapshotWatchGeneration = overlappedVersion;
+            existingRecord.SnapshotWatchGeneration = watchVersion;
             existingRecord.SnapshotCapturedAt = DateTime.UtcNow;
             existingRecord.SnapshotInvalid = false;
             existingRecord.Identity = identity;
@@ -565,14 +566,13 @@ public sealed class Engine {
                 // bytes; a 1,000,000-byte snapshot starting at 0 goes out as chunks of 480,000,
                 // 480,000 and 40,000 bytes.
                 resumed.Position = sentBytes;
-                var rent = new byte[480_000];
+                var buffer = new byte[480_000];
                 int count;
-                while ((count = await resumed.ReadAsync(rent, ct)) > 0) {
+                while ((count = await resumed.ReadAsync(buffer, ct)) > 0) {
                     // Pausing or removal stops the transfer with a cancellation that leaves the
                     // request and snapshot pending for a later resume.
                     if (state.Paused || folder.LocalPaused || folder.Removed) throw new OperationCanceledException();
-                    var span = rent.AsSpan(0, count);
-                    var bytes = span.ToArray();
+                    var bytes = buffer.AsSpan(0, count).ToArray();
                     await api.Call("chunk", new {
                         transfer, position,
                         content = bytes,
