@@ -24,7 +24,7 @@ public static class UpdateInstaller
     {
         // The handle stays open with FileShare.Read until msiexec finishes, so no other process
         // can open the package for writing between Verify and the install.
-        using var whole = new FileStream(package, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using var heldPackage = new FileStream(package, FileMode.Open, FileAccess.Read, FileShare.Read);
         UpdatePackage.Verify(package, version);
         var info = new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "msiexec.exe")) { UseShellExecute = false, CreateNoWindow = true };
         foreach (var argument in new[] { operation, package, "/qn", "/norestart" })
@@ -44,7 +44,7 @@ public static class UpdateInstaller
 
     public static int Apply(string package, int parent)
     {
-        var source = new Vault();
+        var vault = new Vault();
         var absolute = Path.GetFullPath(package);
         // Both checks use the full path, so a relative argument is resolved against the current
         // directory first.
@@ -52,7 +52,7 @@ public static class UpdateInstaller
         var target = "";
         try
         {
-            target = source.Load().UpdateVersion;
+            target = vault.Load().UpdateVersion;
             UpdatePackage.Verify(absolute, target);
             // Waits up to two minutes for the caller to exit. GetProcessById throws
             // ArgumentException when that process is already gone, and that case is treated as
