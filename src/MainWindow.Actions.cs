@@ -380,10 +380,10 @@ public sealed partial class MainWindow
                 reviewed = scan.Complete;
                 // With downloads off, online-only files wait: 24 files with 3 online-only give 21
                 // ready and 3 waiting, while with downloads on all 24 are ready.
-                var nativeDownloads = draft.CloudDownload ? 0 : scan.OnlineFiles;
+                var onlineWaiting = draft.CloudDownload ? 0 : scan.OnlineFiles;
                 // Size is bytes divided by 1,048,576 with one decimal, and only the first five
                 // relative paths are listed.
-                summary.Text = $"{scan.TotalFiles}{T("개 지원 파일 · ", " supported files · ")}{scan.TotalBytes / 1048576.0:0.0} MB · {scan.TotalFiles - nativeDownloads}{T("개 등록 가능 · ", " ready for intake · ")}{nativeDownloads}{T("개 온라인 파일 대기 · 제외 예시 ", " online-only waiting · excluded examples ")}{scan.ExcludedFiles}{(scan.Complete ? "" : T(" · 전체 확인 실패, 시작할 수 없습니다", " · incomplete scan; cannot start"))}"; list.Text = string.Join("\n", scan.Files.Take(5).Select(file => file.Relative)); }
+                summary.Text = $"{scan.TotalFiles}{T("개 지원 파일 · ", " supported files · ")}{scan.TotalBytes / 1048576.0:0.0} MB · {scan.TotalFiles - onlineWaiting}{T("개 등록 가능 · ", " ready for intake · ")}{onlineWaiting}{T("개 온라인 파일 대기 · 제외 예시 ", " online-only waiting · excluded examples ")}{scan.ExcludedFiles}{(scan.Complete ? "" : T(" · 전체 확인 실패, 시작할 수 없습니다", " · incomplete scan; cannot start"))}"; list.Text = string.Join("\n", scan.Files.Take(5).Select(file => file.Relative)); }
             catch (Exception error) { Error(error, true); }
             // A scan that throws or comes back incomplete leaves reviewed false, keeping Start
             // disabled.
@@ -844,7 +844,7 @@ public sealed partial class MainWindow
         if (countFailure) { failures = Math.Min(8, failures + 1); retryDelay = TimeSpan.FromMinutes(Math.Min(30, Math.Pow(2, failures))); }
         if (countFailure && failures >= 8) { state.Paused = true; Save(); }
         if (e is ApiError quota && quota.Code == "daily_upload_limit") retryDelay = DateTime.UtcNow.Date.AddDays(1) - DateTime.UtcNow + TimeSpan.FromMinutes(2);
-        var code = e is ApiError api ? api.Code : e is IOException ? e.Message : "network_wait";
+        var code = e is ApiError apiError ? apiError.Code : e is IOException ? e.Message : "network_wait";
         var message = code switch
         {
             "connector_update_required" => T("업데이트가 필요하여 새 파일 동기화가 대기 중입니다. 앱의 업데이트 버튼을 누르세요. 기존 파일·연결·일시중지는 유지됩니다.",

@@ -137,12 +137,10 @@ public sealed partial class MainWindow
         try
         {
             SelectFolderOwner(folder);
-            // This local holds the takeover_preview answer and hides the preview field inside this
-            // method.
-            var preview = await api.Call("takeover_preview", new { binding = folder.Binding }, lifetime.Token);
-            if (MessageBox.Show(this, T("수집 담당을 이 PC로 바꿉니다. 이전 PC의 이후 업로드는 거절되고 기존 자료·버전은 보존됩니다.\n\n현재 담당: ", "Switch collection to this PC. Further uploads from the previous PC are rejected; existing materials and versions remain.\n\nCurrent collector: ") + preview.GetProperty("previous_collector").GetString() + "\n" + folder.Root,
+            var takeoverPreview = await api.Call("takeover_preview", new { binding = folder.Binding }, lifetime.Token);
+            if (MessageBox.Show(this, T("수집 담당을 이 PC로 바꿉니다. 이전 PC의 이후 업로드는 거절되고 기존 자료·버전은 보존됩니다.\n\n현재 담당: ", "Switch collection to this PC. Further uploads from the previous PC are rejected; existing materials and versions remain.\n\nCurrent collector: ") + takeoverPreview.GetProperty("previous_collector").GetString() + "\n" + folder.Root,
                 "BELVINIX", MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
-            var response = await api.Call("takeover", new { token = preview.GetProperty("token").GetString() }, lifetime.Token);
+            var response = await api.Call("takeover", new { token = takeoverPreview.GetProperty("token").GetString() }, lifetime.Token);
             FolderProtocol.Apply(folder, response); folder.ManifestRequired = true;
             await FolderProtocol.Import(api, folder, lifetime.Token);
             folder.LocalPaused = false;
