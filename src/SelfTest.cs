@@ -321,10 +321,9 @@ public static class SelfTest
             "temporary index lock preserves the exact queue cursor");
 
         // A status built with no folders must still carry upgrade_protocol 1.
-        var statusReport = JsonSerializer.SerializeToElement(
-            StatusReport.Create(true, [], null));
-        statusReport = statusReport.GetProperty("upgrade_protocol");
-        Check(statusReport.GetInt32() == 1,
+        var upgradeProtocol = JsonSerializer.SerializeToElement(
+            StatusReport.Create(true, [], null)).GetProperty("upgrade_protocol");
+        Check(upgradeProtocol.GetInt32() == 1,
             "status reports explicit update compatibility protocol");
 
         // Any queue file other than the index must not contain the source root path as readable
@@ -377,9 +376,9 @@ public static class SelfTest
         Check(reloadedRecovery.Items.Single() == newerRecord, "server acceptance and logout retain independent preservation intent");
         // Appending one stray byte to the ledger journal simulates a torn write. A fresh ledger
         // must load despite it, and its next Remove must leave a journal that reloads as empty.
-        using (var journalReplay = new FileStream(Path.Combine(vault.DirectoryPath, "preservation.bin.journal"), FileMode.Append))
+        using (var ledgerJournal = new FileStream(Path.Combine(vault.DirectoryPath, "preservation.bin.journal"), FileMode.Append))
         {
-            journalReplay.WriteByte(1); journalReplay.Flush(true);
+            ledgerJournal.WriteByte(1); ledgerJournal.Flush(true);
         }
         // A replayed torn tail is recovered by the next durable mutation.
         var repairedRecovery = new PreservationLedger(vault); repairedRecovery.Remove(newerRecord);
@@ -392,9 +391,9 @@ public static class SelfTest
         vault.Save(transferState);
         var transferFile = new FileState { Path = "receipt.txt" };
         folder.Files.Add(transferFile); vault.SaveEntry(transferState, folder, transferFile);
-        using (var blackout = new FileStream(Path.Combine(vault.DirectoryPath, "state.bin.journal"), FileMode.Append))
+        using (var stateJournal = new FileStream(Path.Combine(vault.DirectoryPath, "state.bin.journal"), FileMode.Append))
         {
-            blackout.WriteByte(1); blackout.Flush(true);
+            stateJournal.WriteByte(1); stateJournal.Flush(true);
         }
         transferState = vault.Load(); folder = transferState.Folders.Single(); transferFile = folder.Files.Single();
         transferFile.Record = "accepted"; vault.SaveEntry(transferState, folder, transferFile);
@@ -576,12 +575,12 @@ public static class SelfTest
                 url = $"/workspace/scope/project/{profile.ProjectId}/" },
             grant = new { id = "grant", name = "Synthetic grant" },
             verified_at = DateTimeOffset.UtcNow.ToString("O"), bindings = Array.Empty<object>(), recent = Array.Empty<object>() };
-        var bulk = JsonSerializer.SerializeToElement(context);
+        var contextJson = JsonSerializer.SerializeToElement(context);
         // Parse must return the account ID when the expected owner matches, and throw
         // InvalidDataException for another account.
-        Check(WorkspaceContext.Parse(bulk, profile, "synthetic").AccountId == "synthetic",
+        Check(WorkspaceContext.Parse(contextJson, profile, "synthetic").AccountId == "synthetic",
             "context verified owner");
-        try { WorkspaceContext.Parse(bulk, profile, "another-account"); throw new Exception("expected owner guard"); }
+        try { WorkspaceContext.Parse(contextJson, profile, "another-account"); throw new Exception("expected owner guard"); }
         catch (InvalidDataException) { }
         Check(true, "context rejects mismatched account");
         // A signed-out profile with revoke pending must produce zero HTTP calls in a tick,
@@ -797,7 +796,7 @@ public static class SelfTest
             var status = System.Net.HttpStatusCode.OK;
             // Requests without a binding property use an empty string, which is enough for state
             // and heartbeat.
-            var binding = input.TryGetProperty("binding", out var useful) ? useful.GetString() : "";
+            var binding = input.TryGetProperty("binding", out var named) ? named.GetString() : "";
             object response = action switch {
                 "state" or "heartbeat" => new
                 {
