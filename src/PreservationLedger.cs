@@ -26,6 +26,10 @@ public sealed class PreservationLedger
     private readonly string file;
     private readonly string journal;
     /// <summary>
+    /// The longest encrypted change that Save writes and replay accepts.
+    /// </summary>
+    private const int MaxChangeLength = 16 * 1024;
+    /// <summary>
     /// A later record with the same Snapshot key replaces the earlier one.
     /// </summary>
     private readonly Dictionary<string, PreservationCopy> items =
@@ -61,7 +65,7 @@ public sealed class PreservationLedger
                 var length = reader.ReadInt32();
                 // A length outside 1 to 16,384 is treated as corruption, not a torn write, and
                 // fails the load.
-                if (length <= 0 || length > 16 * 1024)
+                if (length <= 0 || length > MaxChangeLength)
                     throw new InvalidDataException("preservation_ledger");
                 // A record cut short at the end stops replay, leaving good at the end of the last
                 // full record.
@@ -103,8 +107,8 @@ public sealed class PreservationLedger
         var data = ProtectedData.Protect(
             JsonSerializer.SerializeToUtf8Bytes(change),
             null, DataProtectionScope.CurrentUser);
-        // Replay refuses a length over 16,384 bytes, so such a change is refused before it is written.
-        if (data.Length > 16 * 1024) throw new InvalidDataException("preservation_ledger");
+        // Replay refuses a longer change, so it is refused before it is written.
+        if (data.Length > MaxChangeLength) throw new InvalidDataException("preservation_ledger");
         // The change reaches disk before Apply, so memory never holds a change the journal lacks;
         // if the append throws, nothing is applied.
         using (var stream = new FileStream(
